@@ -1,0 +1,17 @@
+namespace DraveVio
+{
+    public class BackupSettings
+    {
+        public bool OnlyHosting
+        {
+            get;
+            set;
+        }
+
+        public bool DumpServerInfo
+        {
+            get;
+            set;
+        }
+    }
+}
