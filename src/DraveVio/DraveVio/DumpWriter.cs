@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Security;
-using ForeignMigratorCore.Properties;
 using ForeignMigratorCore.Logger;
 using ForeignMigratorCore;
 

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Xml.XPath;
 using System.Xml.Xsl;
 using System.IO;
-using unit2.Common;
 using ForeignMigratorCore.Logger;
 
 namespace DraveVio
