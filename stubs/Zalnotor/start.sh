@@ -1,4 +1,4 @@
-# Stand-in for an installed Zalnotor panel: builds its psacommon.dll, lays out a panel root,
+# Stand-in for an installed Zalnotor panel: builds its psacommon.dll and backup utility under a panel root,
 # writes the panel's registry values and starts its database (MariaDB on 127.0.0.1:3307).
 # Source it, again as often as needed: . stubs/Zalnotor/start.sh
 ZALNOTOR_STUB=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
@@ -7,6 +7,7 @@ ZALNOTOR_ROOT=$ZALNOTOR_STUB/panel
 # it was loaded as (admin\bin\psacommon.dll, the panel root), so MONO_PATH names their folder
 export MONO_IOMAP=all MONO_REGISTRY_PATH=$ZALNOTOR_ROOT/registry MONO_PATH=$ZALNOTOR_ROOT/admin/bin
 dotnet build -nologo -v q "$ZALNOTOR_STUB/psacommon" -o "$ZALNOTOR_ROOT/admin/bin"
+dotnet build -nologo -v q "$ZALNOTOR_STUB/psabackup" -o "$ZALNOTOR_ROOT/bin"
 
 key="$MONO_REGISTRY_PATH/LocalMachine/software/zalnotor/psa config/config"
 mkdir -p "$key" "$ZALNOTOR_ROOT/mysql"

@@ -126,6 +126,7 @@ namespace DraveVio.Tests
                 Assert.False(PsaUtils.InitBackup());
                 Assert.Null(PsaUtils.getPSAVersion());
                 Assert.Null(PsaUtils.getPSABUVersion());
+                Assert.Throws<MigratorException>(() => new PsaBackupDump().PreProcessDump(Path.GetTempPath()));
             });
         }
     }

@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace DraveVio
 {
-    // Quick info of the Zalnotor panel, read through the panel's own database accessor
+    // quickinfo панели Zalnotor, читаемое через её собственный доступ к базе данных (psacommon.dll)
     public class PsaAgentQuickInfo : AgentQuickInfo
     {
         protected override Type getDatabaseAccessorType()
