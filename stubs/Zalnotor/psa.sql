@@ -34,10 +34,11 @@ INSERT INTO ip_addresses VALUES (1, '192.0.2.1', 'shared'), (2, '192.0.2.2', 'sh
 INSERT INTO clients VALUES (1, 'Alice Smith', 'alice', 1), (2, 'Bob Jones', 'bob', 2);
 INSERT INTO Repository VALUES (1, 3), (1, 1);
 -- alice.example is hosted, bücher.example has no IP but a DNS A record, bob.example is a forwarding
+-- (on a panel before 10.2 on a shared IP, since then on an exclusive one)
 INSERT INTO domains VALUES (1, 'alice.example', 'alice.example', 1, 1), (2, 'xn--bcher-kva.example', 'bücher.example', 2, 2),
     (3, 'bob.example', 'bob.example', 2, 0);
 INSERT INTO hosting VALUES (1, 3, 1, 'false', 'false', 'false', 'true', 'true', 'awstats', 'false', 'true', 'false', '4.0', '8.2', 'fastcgi');
-INSERT INTO forwarding VALUES (3, 4);
+INSERT INTO forwarding VALUES (3, 2);
 INSERT INTO DomainServices VALUES (1, 'web', 1, 0), (1, 'mail', 1, 1), (3, 'web', 2, 0);
 INSERT INTO IpAddressesCollections VALUES (1, 3), (2, 4);
 INSERT INTO parameters VALUES (1, 'webmail_type', 'roundcube');

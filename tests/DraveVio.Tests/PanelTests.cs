@@ -22,7 +22,7 @@ namespace DraveVio.Tests
             MigratorConfig.DumpTempDir = Path.GetTempPath();
         }
 
-        internal static void WithConfigValue(string name, string value, Action action)
+        private static void WithConfigValue(string name, string value, Action action)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZALNOTOR\PSA Config\Config", true))
             {
@@ -81,9 +81,9 @@ namespace DraveVio.Tests
         [Fact]
         public void IPMapOfASelectionTakesPoolsDomainIPsAndDnsRecords()
         {
-            const string expected = "shared: 192.0.2.1 192.0.2.2; exclusive: 192.0.2.10 192.0.2.11";
-            Assert.Equal(expected, Ips(new PsaAgentQuickInfo().GetIPAddressesXml(Selection)));
-            WithConfigValue("PRODUCT_VERSION", "10.0", () => Assert.Equal(expected, Ips(new PsaAgentQuickInfo().GetIPAddressesXml(Selection))));
+            Assert.Equal("shared: 192.0.2.1 192.0.2.2; exclusive: 192.0.2.10 192.0.2.11", Ips(new PsaAgentQuickInfo().GetIPAddressesXml(Selection)));
+            WithConfigValue("PRODUCT_VERSION", "10.0",
+                () => Assert.Equal("shared: 192.0.2.1 192.0.2.2; exclusive: 192.0.2.10", Ips(new PsaAgentQuickInfo().GetIPAddressesXml(Selection))));
         }
 
         [Fact]
