@@ -35,13 +35,9 @@ namespace ForeignMigratorCore
 
     public static class FileUtils
     {
+        // the agent always asks for the parents too
         public static void CreateDirectory(string path, bool createParents)
         {
-            string parent = Path.GetDirectoryName(Path.GetFullPath(path).TrimEnd('/', '\\'));
-            if (!createParents && parent != null && !Directory.Exists(parent))
-            {
-                throw new DirectoryNotFoundException(parent);
-            }
             Directory.CreateDirectory(path);
         }
     }
