@@ -365,7 +365,7 @@ namespace DraveVio
 
 		protected virtual String getSqlQueryToGetDomainIpFromDns(String domainName)
 		{
-			return String .Format("SELECT `dns_recs`.`val` FROM `dns_recs`, `domains` WHERE `domains`.`dns_zone_id` = `dns_recs`.`dns_zone_id` AND `domains`.`id` = {0} AND `dns_recs`.`host` = '{1}' AND `dns_recs`.`type` = 'A'".Replace("AND `dns_recs`.`host` = '{1}' AND `dns_recs`.`type` = 'A'", "AND `dns_recs`.`type` = 'A' AND `dns_recs`.`host` = '{1}'"),
+			return String.Format("SELECT `dns_recs`.`val` FROM `dns_recs`, `domains` WHERE `domains`.`dns_zone_id` = `dns_recs`.`dns_zone_id` AND `domains`.`id` = {0} AND `dns_recs`.`type` = 'A' AND `dns_recs`.`host` = '{1}'",
 				m_domainIds[domainName], (m_domainAscNames[domainName] + ".").Replace("'", "''") );
 		}
 
