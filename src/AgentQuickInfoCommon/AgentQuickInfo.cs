@@ -904,41 +904,41 @@ namespace DraveVio
 
 		protected class RecordsetProxy : IDisposable
 		{
-			private IDisposable m_instnaceToProxy;
+			private IDisposable m_instanceToProxy;
 			private readonly MethodInfo m_nextMethodInfo;
 			private readonly PropertyInfo m_itemPropertyInfo;
 
-			public RecordsetProxy(IDisposable instnaceToProxy)
+			public RecordsetProxy(IDisposable instanceToProxy)
 			{
-				if(instnaceToProxy == null)
+				if(instanceToProxy == null)
 				{
-					throw new ArgumentNullException("instnaceToProxy");
+					throw new ArgumentNullException("instanceToProxy");
 				}
-				m_instnaceToProxy = instnaceToProxy;
-				m_nextMethodInfo = m_instnaceToProxy.GetType().GetMethod("next", new Type[] { });
-				m_itemPropertyInfo = m_instnaceToProxy.GetType().GetProperty("Item", new Type[]{ typeof(int) });
+				m_instanceToProxy = instanceToProxy;
+				m_nextMethodInfo = m_instanceToProxy.GetType().GetMethod("next", new Type[] { });
+				m_itemPropertyInfo = m_instanceToProxy.GetType().GetProperty("Item", new Type[]{ typeof(int) });
 
 			}
 
 			public bool next()
 			{
-				return (bool) m_nextMethodInfo.Invoke(m_instnaceToProxy, new object[] { });
+				return (bool) m_nextMethodInfo.Invoke(m_instanceToProxy, new object[] { });
 			}
 
 			public string this[int index]
 			{
 				get
 				{
-					return m_itemPropertyInfo.GetValue(m_instnaceToProxy, new object[] { index }) as string;
+					return m_itemPropertyInfo.GetValue(m_instanceToProxy, new object[] { index }) as string;
 				}
 			}
 
 			public void Dispose()
 			{
-				if (m_instnaceToProxy != null)
+				if (m_instanceToProxy != null)
 				{
-					m_instnaceToProxy.Dispose();
-					m_instnaceToProxy = null;
+					m_instanceToProxy.Dispose();
+					m_instanceToProxy = null;
 				}
 			}
 		}
