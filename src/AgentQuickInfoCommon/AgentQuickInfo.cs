@@ -69,17 +69,17 @@ namespace DraveVio
 			m_domainIPIds = new Dictionary<string, List<string>>();
 			if (PsaUtils.getPSAVersion() < new Version("10.2"))
 			{
-				fillDomainipAddressFromSqlSelect("SELECT dom_id, ip_address_id FROM hosting");
-				fillDomainipAddressFromSqlSelect("SELECT dom_id, ip_address_id FROM forwarding");
+				fillDomainIPIdsFromSqlSelect("SELECT dom_id, ip_address_id FROM hosting");
+				fillDomainIPIdsFromSqlSelect("SELECT dom_id, ip_address_id FROM forwarding");
 			}
 			else
 			{
-				fillDomainipAddressFromSqlSelect(
+				fillDomainIPIdsFromSqlSelect(
 					"SELECT `DomainServices`.`dom_id`, `IpAddressesCollections`.`ipAddressId` FROM `DomainServices`, `IpAddressesCollections` WHERE `DomainServices`.`ipCollectionId` = `IpAddressesCollections`.`ipCollectionId` AND `DomainServices`.`type` = 'web'");
 			}
 		}
 
-		private void fillDomainipAddressFromSqlSelect(String query)
+		private void fillDomainIPIdsFromSqlSelect(String query)
 		{
 			using (var rs = m_db.query(query))
 			{
