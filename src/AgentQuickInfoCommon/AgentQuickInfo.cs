@@ -681,7 +681,7 @@ namespace DraveVio
 			return "SELECT 'sysuser', d.id, s.login FROM (domains AS d INNER JOIN hosting AS h ON d.id = h.dom_id) INNER JOIN sys_users AS s ON h.sys_user_id = s.id UNION SELECT 'webuser', d.id, s.login FROM (domains AS d INNER JOIN web_users AS h ON d.id = h.dom_id) INNER JOIN sys_users AS s ON h.sys_user_id = s.id";
 		}
 
-		private void getUsedSysUsers(Dictionary<String, CapabilityInfo> m_domainsResourceUsage)
+		private void getUsedSysUsers(Dictionary<String, CapabilityInfo> domainsResourceUsage)
 		{
 			String sqlSelect = getSqlSelectForSystemUsers();
 
@@ -689,23 +689,23 @@ namespace DraveVio
 			{
 				while (rs.next())
 				{
-					if( m_domainsResourceUsage.ContainsKey( rs[1] ) == false )
+					if( domainsResourceUsage.ContainsKey( rs[1] ) == false )
 					{
-						m_domainsResourceUsage[ rs[1] ] = new CapabilityInfo();
+						domainsResourceUsage[ rs[1] ] = new CapabilityInfo();
 					}
-					m_domainsResourceUsage[ rs[1] ].AddMisc( rs[0], rs[2] );
+					domainsResourceUsage[ rs[1] ].AddMisc( rs[0], rs[2] );
 				}
 			}
 		}
 
-		private void getHardQuota(Dictionary<String, CapabilityInfo> m_domainsResourceUsage)
+		private void getHardQuota(Dictionary<String, CapabilityInfo> domainsResourceUsage)
 		{
 			String sqlSelect = "SELECT d.id FROM (domains AS d INNER JOIN hosting AS h ON d.id = h.dom_id) INNER JOIN sys_users AS s ON h.sys_user_id = s.id WHERE s.quota > 0";
 			using (var rs = m_db.query(sqlSelect))
 			{
 				while (rs.next())
 				{
-					getDomainResourceUsage(m_domainsResourceUsage, rs[0]).AddComponent("hard_quota", "true");
+					getDomainResourceUsage(domainsResourceUsage, rs[0]).AddComponent("hard_quota", "true");
 				}
 			}
 		}
