@@ -13,8 +13,7 @@ namespace DraveVio
          */
         static public bool InitBackup()
         {
-            string PSAInstallDir = getPSAInstallDir();
-            return (null == PSAInstallDir) ? false : true;
+            return null != getPSAInstallDir();
         }
         
 
@@ -58,13 +57,9 @@ namespace DraveVio
             string FileName = Path.Combine(PSA_Install_Dir, @"admin\bin\psacommon.dll");
 
             // получаем функцию getPSAVersion
-            Assembly psacommon_lib = null;
-
             try
             {
-                psacommon_lib = Assembly.LoadFrom(FileName);
-
-                Type T = psacommon_lib.GetType("psacommon.PSAUtils");
+                Type T = Assembly.LoadFrom(FileName).GetType("psacommon.PSAUtils");
                 if (null == T)
                 {
                     Logger.Info(">>>Zalnotor not detected<<<");
