@@ -19,7 +19,7 @@ namespace DraveVio
 
 
         /*
-         * Функции определения версии пленки ...
+         * Функции определения версии панели ...
          */
         static public string getPSAInstallDir()
         {
