@@ -227,7 +227,7 @@ namespace DraveVio
 											               * that's why we get from this domains IPs from DNS records*/
 			if (clients.Count == 0 && domains.Count == 0)
 			{
-				Logger.Warning(String.Format("AgentQuickInfo::buildIPMapXml called but neither client nor domain specified"));
+				Logger.Warning("AgentQuickInfo::buildIPMapXml called but neither client nor domain specified");
 			}
 			else
 			{
@@ -562,7 +562,7 @@ namespace DraveVio
 			Logger.Info(String.Format("AgentQuickInfo::GetIPAddressesXml IPAddresses for Selected accounts: {0}", selectedAccounts));
 			ArrayList clients;
 			ArrayList domains;
-			BackupSettings backupSettings = new BackupSettings();
+			BackupSettings backupSettings;
 			parseClientsAndDomains(selectedAccounts, out clients, out domains, out backupSettings);
 			return buildIPMapXml(clients, domains);
 		}
